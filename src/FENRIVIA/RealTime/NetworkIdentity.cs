@@ -62,7 +62,8 @@ namespace FENRIVIA.RealTime
 
         private void Start()
         {
-            // Only the master spawns master-owned scene objects, keeping the existing Id.
+            // Only the master announces master-owned objects (scene objects and its own instances),
+            // keeping the existing Id.
             if (BelongToMaster)
             {
                 if (RealtimeNetwork.IsMaster)
@@ -70,7 +71,7 @@ namespace FENRIVIA.RealTime
                     var networkManager = FindObjectOfType<NetworkManager>();
                     if (networkManager != null)
                     {
-                        networkManager.Instantiate(Player.MasterNr, AssetID, Id, Vector3.zero, Quaternion.identity, null);
+                        networkManager.Instantiate(Player.MasterNr, AssetID, Id, transform.position, transform.rotation, null);
                     }
                     else
                     {

@@ -3,14 +3,14 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Net;
 using LadyBug.Operations;
-using FENRIVIA.RealTime.LitJson;
+using LitJson;
 using UnityEngine;
 
 namespace FENRIVIA.RealTime
 {
     using Haste;
-    using Data;
-    using Messages;
+    using Haste.Data;
+    using Haste.Messages;
 
     /// <summary>
     /// Module for Connection and Room Management.
@@ -547,6 +547,8 @@ namespace FENRIVIA.RealTime
             }
 
             _roomInfo = null;
+            // The online state leaves for the offline scene on LeaveGame.
+            GameState = GameStates.LeaveGame;
             SendListener(GOCallbacks.OnDisconnected);
         }
         #endregion
