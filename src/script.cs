@@ -115,8 +115,8 @@ public class EnemyHealth : NetworkBehaviour
 		{	
 			transform.Translate (-Vector3.up * sinkSpeed * Time.deltaTime);
 		}
-		// Only the master announces death. Other clients run Death when that RPC arrives.
-		if (RealtimeNetwork.IsMaster && currentHealth <= 0) {
+		// Only the master announces death, once. Other clients run Death when that RPC arrives.
+		if (RealtimeNetwork.IsMaster && currentHealth <= 0 && !isDead) {
 
 			SendOptions sendOptions = new SendOptions(){Channel = GetNetworkChannel(), IsEncrypted = false, QoS = QosType.Reliable};
 			RealtimeNetwork.RPC(NetworkIdentity, "Death", RpcType.Ephemeral, 

@@ -289,6 +289,7 @@ namespace FENRIVIA.RealTime
                     rot2D = rot2D + 360.0f;
                 }
                 Quaternion rotation = Quaternion.Slerp(transform.rotation, Quaternion.Euler(0, 0, m_TargetSyncRotation2D), (Time.fixedDeltaTime * m_InterpolateRotation) / GetNetworkSendInterval());
+                m_RigidBody2D.MoveRotation(rotation.eulerAngles.z);
             }
 
             m_TargetSyncPosition += m_TargetSyncVelocity * Time.fixedDeltaTime * 0.1f;
