@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -25,14 +26,13 @@ namespace Tests
 
         public Proc(string project, string arguments = "")
         {
-            string root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "Program.slnx")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            }
-            string configuration = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
             string name = Path.GetFileName(project);
-            string dll = Path.Combine(root, project, "bin", configuration, "net10.0", name + ".dll");
+            string bin = Path.Combine(Root(), project, "bin");
+            string dll = Path.Combine(bin, "Debug", "net10.0", name + ".dll");
+            if (!File.Exists(dll))
+            {
+                dll = Path.Combine(bin, "Release", "net10.0", name + ".dll");
+            }
             var info = new ProcessStartInfo("dotnet", "\"" + dll + "\" " + arguments)
             {
                 RedirectStandardInput = true,
@@ -45,6 +45,24 @@ namespace Tests
             _process.ErrorDataReceived += (s, e) => Add(e.Data);
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
+        }
+
+        /// <summary>
+        /// The repository's root: the folder above this file's.
+        /// </summary>
+        private static string Root([CallerFilePath] string file = "")
+        {
+            string root = Path.GetDirectoryName(Path.GetDirectoryName(file));
+            if (File.Exists(Path.Combine(root, "Program.slnx")))
+            {
+                return root;
+            }
+            root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Program.slnx")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            }
+            return root;
         }
 
         private void Add(string line)
