@@ -97,7 +97,8 @@ public class BallController : NetworkBehaviour
 	/// <param name="other">걸맞은 콜라이더</param>
 	private void OnTriggerEnter(Collider other)
 	{
-		if (!HasAuthority)
+		// A paused game (after the winning point) scores no more.
+		if (!HasAuthority || !PingpongController.Instance.CanPlay)
 		{
 			return;
 		}
