@@ -40,7 +40,15 @@ public class MenuControl : MonoBehaviour
 		url.text = HubInfo.Rtm.Url;
 
 		// 로그 메시지 출력
-		_networkManager.NetworkLogCallback += (level, msg) => Debug.LogFormat("[{0}] {1}", level, msg);
+		// The kept NetworkManager outlives this menu, so the handler is added once, not again on
+		// every visit.
+		_networkManager.NetworkLogCallback -= LogNetworkMessage;
+		_networkManager.NetworkLogCallback += LogNetworkMessage;
+	}
+
+	static void LogNetworkMessage(Haste.LogLevel level, string msg)
+	{
+		Debug.LogFormat("[{0}] {1}", level, msg);
 	}
 
 	/// <summary>
