@@ -201,8 +201,10 @@ namespace Tests
             Assert.Matches(@"owner=2 .*\n  color: " + Regex.Escape(Blue), Blocks(screen, "Paddle(Clone)")[1]);
 
             // First serves: the ball flies into the far judge and scores for First on both screens.
-            first.Send("axis Jump 1", "wait 0.05", "axis Jump 0");
+            // The serve holds until Gaming comes back: till then PreStart pins the ball again.
+            first.Send("axis Jump 1");
             Until(first, s => Text(s, "State") == "Gaming");
+            first.Send("axis Jump 0");
             Until(second, s => Text(s, "FirstScore") == "1" && Text(s, "SecondScore") == "0");
             Until(first, s => Text(s, "FirstScore") == "1" && Text(s, "State") == "PreStart");
 
