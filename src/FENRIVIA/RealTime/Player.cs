@@ -3,7 +3,8 @@ using Haste.Data;
 namespace FENRIVIA.RealTime
 {
     /// <summary>
-    /// A player of the current room, as the server numbers it.
+    /// A player of the current room, as the server numbers it. The user property and the local
+    /// flag of the constructor are not kept: nothing reads them.
     /// </summary>
     public class Player
     {
@@ -15,14 +16,10 @@ namespace FENRIVIA.RealTime
         public Player(byte playerNr, DataObject userProperty, bool isLocal, bool isMaster)
         {
             PlayerNr = playerNr;
-            UserProperty = userProperty;
-            IsLocal = isLocal;
             IsMaster = isMaster;
         }
 
         public byte PlayerNr { get; private set; }
-        public DataObject UserProperty { get; private set; }
-        public bool IsLocal { get; private set; }
         public bool IsMaster { get; set; }
     }
 }
