@@ -122,6 +122,12 @@ namespace Tests
             Assert.Contains(" owner=1 ", Blocks(screen, "Player(Clone)")[0]);
             Assert.Contains(" owner=2 ", Blocks(screen, "Player(Clone)")[1]);
 
+            // Ann turns toward the mouse on the spot; ben sees her player turn as well.
+            ann.Send("mouse 0 6 0", "release 0");
+            Func<string, float> annTurn = s => Pos(Blocks(s, "Player(Clone)")[0], "rot")[1];
+            float turn = annTurn(Until(ann, s => annTurn(s) > 1f));
+            Until(ben, s => Math.Abs(annTurn(s) - turn) < 1f);
+
             // Ben walks toward the enemy, so it chases him: only his client, told the target by
             // RPC, sees the attack, and only his screen flashes.
             float[] enemy = Pos(Block(screen, "Enemy(Clone)"));
@@ -148,9 +154,7 @@ namespace Tests
             string id = Regex.Match(Block(Until(ann, dead), "Enemy(Clone)"), @" id=\d+").Value;
             Until(ben, dead);
 
-            // Its death animation ends on both: it sinks and is gone everywhere.
-            ann.Send("send Enemy(Clone) StartSinking");
-            ben.Send("send Enemy(Clone) StartSinking");
+            // Its death clip ends on both: it sinks and is gone everywhere.
             Until(ann, s => Blocks(s, "Enemy(Clone)").Any(b => b.Contains(id + "\n") && Pos(b)[1] < -0.5f));
             Until(ann, s => !s.Contains(id + "\n"));
             Until(ben, s => !s.Contains(id + "\n"));
@@ -455,9 +459,9 @@ namespace Tests
             return coordinate > 1 ? "1" : coordinate < -1 ? "-1" : "0";
         }
 
-        private static float[] Pos(string block)
+        private static float[] Pos(string block, string what = "pos")
         {
-            Match match = Regex.Match(block, @"pos=\((\S+), (\S+), (\S+)\)");
+            Match match = Regex.Match(block, what + @"=\((\S+), (\S+), (\S+)\)");
             Assert.True(match.Success, "No position in: " + block);
             return Enumerable.Range(1, 3).Select(i => float.Parse(match.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
         }

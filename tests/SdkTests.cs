@@ -114,15 +114,28 @@ namespace Tests
             using var b = new Host().Join(server, "RPGMovement", "bob");
             ShowUntil(b, s => Count(s, enemy) == 1);
 
-            a.Send("send Enemy(Clone) StartSinking");
+            // Five hits kill it; its death clip ends in StartSinking, which destroys it after 2 s.
+            for (int i = 0; i < 5; i++)
+            {
+                a.Send("send Enemy(Clone) TakeDamage 0,0,0");
+            }
             b.WaitFor(@"^\[Log\] Destroy GO \[2\]$");
             Assert.Equal(1, Count(b.Show(), enemy));
             ShowUntil(b, s => Count(s, enemy) == 0);
             ShowUntil(a, s => Count(s, enemy) == 0);
 
-            using var later = new Bare(server, "RPGMovement", 3);
-            later.WaitGame(EventCode.Instantiation, c => Id(c) == 2000001);
-            Assert.DoesNotContain(later.Game(EventCode.Instantiation), c => Id(c) == 2);
+            using (var later = new Bare(server, "RPGMovement", 3))
+            {
+                later.WaitGame(EventCode.Instantiation, c => Id(c) == 2000001);
+                Assert.DoesNotContain(later.Game(EventCode.Instantiation), c => Id(c) == 2);
+            }
+
+            // The master's next enemy belongs to the room: it still reaches a joiner after the master left.
+            ShowUntil(b, s => Count(s, @"^Enemy\(Clone\) .* owner=0 id=3$") == 1);
+            a.Send("click Menu");
+            server.WaitFor("player 1 left");
+            using var last = new Bare(server, "RPGMovement", 3);
+            last.WaitGame(EventCode.Instantiation, c => Id(c) == 3);
         }
 
         [Fact]
@@ -202,6 +215,9 @@ namespace Tests
             string screen = ShowUntil(b, s => s.Contains("IsMaster: True"));
             Assert.DoesNotContain("id=1000001", screen);
             Assert.Equal(1, Count(screen, @"^Cube\(Clone\) .* owner=2 id=2000001$"));
+            // A number is never given twice in a room, so a joiner's ids never meet a leaver's.
+            using var later = new Bare(server, "Ownership", 3);
+            Assert.Equal(3, later.Number);
         }
 
         [Fact]

@@ -171,7 +171,9 @@ namespace Host
 
             _enemy = Identity(Tagged(Engine.CreatePrefab("Enemy"), "Enemy"));
             _enemy.AddComponent<NavMeshAgent>();
-            _enemy.AddComponent<Animator>();
+            // The death clip that the trigger Dead plays calls StartSinking by an animation event as it ends.
+            Animator animator = _enemy.AddComponent<Animator>();
+            (animator.ClipTrigger, animator.ClipEvent, animator.ClipLength) = ("Dead", "StartSinking", 1f);
             _enemy.AddComponent<AudioSource>();
             _enemy.AddComponent<CapsuleCollider>();
             var range = _enemy.AddComponent<SphereCollider>();

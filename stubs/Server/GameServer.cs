@@ -21,6 +21,7 @@ namespace Server
     {
         private const byte IdentityIdKey = 101;
         private const byte MethodNameKey = 109;
+        private const byte IsMasterKey = 105;
         private static readonly string[] ReceiverNames = { "Others", "All", "Master", "None" };
 
         private readonly object _sync = new object();
@@ -54,6 +55,8 @@ namespace Server
             public bool DeleteCacheOnLeave = true;
             public bool Closed;
             public byte Master;
+            /// <summary>The highest player number given; numbers are never given twice.</summary>
+            public byte LastNumber;
             public readonly List<Client> Players = new List<Client>();
             public readonly List<Cached> Cache = new List<Cached>();
 
@@ -75,6 +78,8 @@ namespace Server
             public int Code;
             public int? Identity;
             public string Method;
+            /// <summary>The content says DataKey.IsMaster: a master-owned object's, kept when its sender leaves.</summary>
+            public bool IsMaster;
             public DataObject Event;
         }
 
@@ -270,11 +275,7 @@ namespace Server
         /// </summary>
         private string Join(Client client, OperationRequestCode op, Room room, DataObject userInfo, byte channel)
         {
-            byte number = 1;
-            while (room.Players.Any(p => p.Number == number))
-            {
-                number++;
-            }
+            byte number = ++room.LastNumber;
             bool master = room.Players.Count == 0;
             room.Master = master ? number : room.Master;
             client.Room = room;
@@ -338,7 +339,7 @@ namespace Server
             }
             if (cacheOp == 1 || cacheOp == 3)
             {
-                room.Cache.Add(new Cached { Sender = client.Number, Code = code, Identity = identity, Method = methodName, Event = ev, Receiver = receiver, Targets = targets });
+                room.Cache.Add(new Cached { Sender = client.Number, Code = code, Identity = identity, Method = methodName, IsMaster = content != null && Get(content, IsMasterKey, false), Event = ev, Receiver = receiver, Targets = targets });
             }
 
             int sent = 0;
@@ -370,7 +371,7 @@ namespace Server
             room.Players.Remove(client);
             if (room.DeleteCacheOnLeave)
             {
-                room.Cache.RemoveAll(c => c.Sender == client.Number);
+                room.Cache.RemoveAll(c => c.Sender == client.Number && !c.IsMaster);
             }
             if (room.Players.Count == 0)
             {

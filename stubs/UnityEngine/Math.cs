@@ -162,6 +162,12 @@ public struct Quaternion
         return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(half));
     }
 
+    /// <summary>Equal when their dot product is within 1e-6 of 1, as Unity compares rotations.</summary>
+    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 1f - 1e-6f;
+    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
+    public override bool Equals(object other) => other is Quaternion q && x == q.x && y == q.y && z == q.z && w == q.w;
+    public override int GetHashCode() => HashCode.Combine(x, y, z, w);
+
     public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 

@@ -1,5 +1,6 @@
 // Part of a plain stand-in for the Unity engine: cameras and what would be drawn or heard. Nothing
 // is drawn or played; the state is kept so the host can print it.
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityStandIn;
@@ -75,8 +76,26 @@ public class Animator : Behaviour
     /// <summary>Each parameter set so far: bools by SetBool, true for a trigger.</summary>
     public readonly Dictionary<string, object> Parameters = new Dictionary<string, object>();
 
+    /// <summary>A clip's animation event, set by the host: the trigger that plays the clip, and the message sent to this object when it ends, ClipLength seconds later.</summary>
+    public string ClipTrigger, ClipEvent;
+    public float ClipLength;
+
     public void SetBool(string name, bool value) => Parameters[name] = value;
-    public void SetTrigger(string name) => Parameters[name] = true;
+
+    public void SetTrigger(string name)
+    {
+        Parameters[name] = true;
+        if (name == ClipTrigger)
+        {
+            GetComponent<MonoBehaviour>().StartCoroutine(PlayClip());
+        }
+    }
+
+    private IEnumerator PlayClip()
+    {
+        yield return new WaitForSeconds(ClipLength);
+        SendMessage(ClipEvent);
+    }
 }
 
 public class AudioClip : Object

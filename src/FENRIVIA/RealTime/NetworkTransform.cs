@@ -219,7 +219,7 @@ namespace FENRIVIA.RealTime
         /// </summary>
         void InterpolateTransformModeCharacterController()
         {
-            if (m_FixedPosDiff == Vector3.zero) return;
+            if (m_FixedPosDiff == Vector3.zero && transform.rotation == m_TargetSyncRotation3D) return;
 
             if (m_InterpolateMovement != 0f)
             {
