@@ -1,7 +1,6 @@
 // Working replacement for the Haste transport's DataObject: typed values under byte keys that keep
 // their exact type across the wire (see Wire.cs for the codec), built for this project.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace Haste.Data
@@ -50,7 +49,7 @@ namespace Haste.Data
     /// Typed values under byte keys. Setting a key again replaces its value; enumeration gives
     /// the pairs in the order the keys were first set.
     /// </summary>
-    public sealed class DataObject : IEnumerable<KeyValuePair<byte, DataValue>>
+    public sealed class DataObject
     {
         private readonly Dictionary<byte, DataValue> _values = new Dictionary<byte, DataValue>();
 
@@ -127,11 +126,6 @@ namespace Haste.Data
         public IEnumerator<KeyValuePair<byte, DataValue>> GetEnumerator()
         {
             return _values.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 }

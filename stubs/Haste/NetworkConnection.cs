@@ -223,7 +223,7 @@ namespace Haste
         }
 
         /// <summary>
-        /// Sends a request on options.Channel, reliable-ordered or unreliable; false when not
+        /// Sends a request on options.Channel, reliable-ordered (the only QosType); false when not
         /// connected or not sent.
         /// </summary>
         public bool SendRequestMessage(byte code, DataObject data, SendOptions options)
@@ -239,15 +239,8 @@ namespace Haste
                     throw new ArgumentException("channel " + options.Channel + " of " + _config.ChannelCount);
                 }
                 byte[] packet = Wire.Encode(MessageKind.Request, code, data);
-                if (options.QoS == QosType.Reliable)
-                {
-                    _peer.SendWithDeliveryEvent(packet, options.Channel, DeliveryMethod.ReliableOrdered, AckToken);
-                    AckWaitQueueCount++;
-                }
-                else
-                {
-                    _peer.Send(packet, options.Channel, DeliveryMethod.Unreliable);
-                }
+                _peer.SendWithDeliveryEvent(packet, options.Channel, DeliveryMethod.ReliableOrdered, AckToken);
+                AckWaitQueueCount++;
                 return true;
             }
             catch (Exception ex)

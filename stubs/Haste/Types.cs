@@ -51,8 +51,7 @@ namespace Haste
     /// </summary>
     public enum QosType
     {
-        Reliable,
-        Unreliable
+        Reliable
     }
 
     /// <summary>

@@ -72,7 +72,6 @@ namespace RealtimeMultiplayer.Operations.Response
     /// </summary>
     public enum ErrorCode : short
     {
-        Ok = 0,
         InvalidAppKey = 1,
         NotAuthenticated = 2,
         GameNotFound = 3,

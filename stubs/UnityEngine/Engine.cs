@@ -26,9 +26,6 @@ public static class Engine
         ["Default"] = 0, ["TransparentFX"] = 1, ["Ignore Raycast"] = 2, ["Water"] = 4, ["UI"] = 5,
     };
 
-    /// <summary>Every Debug line as it is written, without its level prefix.</summary>
-    public static event Action<LogType, string> Logged;
-
     /// <summary>Live objects (scene and DontDestroyOnLoad), in creation order, inactive ones included.</summary>
     public static IReadOnlyList<GameObject> Objects => State.Objects.ToArray();
 
@@ -95,7 +92,6 @@ public static class Engine
 
     internal static int SceneIndex(string name) => _scenes.FindIndex(s => s.Name == name);
     internal static Action SceneBuilder(int index) => _scenes[index].Builder;
-    internal static void Publish(LogType type, string text) => Logged?.Invoke(type, text);
 }
 
 /// <summary>
@@ -107,12 +103,12 @@ public static class HostInput
     /// <summary>GetAxis and GetAxisRaw return the value until it is changed.</summary>
     public static void SetAxis(string name, float value) => Engine.State.Axes[name] = value;
 
-    /// <summary>GetKeyDown (and GetKey) are true during the next frame only.</summary>
+    /// <summary>GetKeyDown is true during the next frame only.</summary>
     public static void PressKey(KeyCode key) => Engine.State.Edges.Add((Kind: 0, Code: (int)key, Position: default));
 
     /// <summary>
-    /// Sets mousePosition to (x, y, 0) for the next frame, where GetMouseButtonDown is true;
-    /// GetMouseButton stays true until MouseUp. Clears the InputField focus.
+    /// Sets mousePosition to (x, y, 0) for the next frame, where GetMouseButtonDown is true.
+    /// Clears the InputField focus.
     /// </summary>
     public static void MouseDown(int button, float x, float y)
     {
@@ -179,7 +175,6 @@ internal sealed class World
     internal readonly List<(int Kind, int Code, Vector3 Position)> Edges = new List<(int, int, Vector3)>();
     /// <summary>This frame's edges, as (kind, code).</summary>
     internal readonly HashSet<(int, int)> Pressed = new HashSet<(int, int)>();
-    internal readonly HashSet<int> MouseHeld = new HashSet<int>();
     internal Vector3 MousePosition;
 
     internal List<string> Labels = new List<string>();
@@ -481,12 +476,7 @@ internal static class Loop
             w.Pressed.Add((edge.Kind, edge.Code));
             if (edge.Kind == 1)
             {
-                w.MouseHeld.Add(edge.Code);
                 w.MousePosition = edge.Position;
-            }
-            else if (edge.Kind == 2)
-            {
-                w.MouseHeld.Remove(edge.Code);
             }
         }
         w.Edges.RemoveRange(0, taken);

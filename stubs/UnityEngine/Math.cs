@@ -29,8 +29,6 @@ public struct Vector2
 
     public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
     public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-
-    public override string ToString() => Mathf.Format("({0:F1}, {1:F1})", x, y);
 }
 
 [Serializable]
@@ -54,7 +52,6 @@ public struct Vector3
     public static Vector3 left => new Vector3(-1f, 0f, 0f);
     public static Vector3 right => new Vector3(1f, 0f, 0f);
     public static Vector3 forward => new Vector3(0f, 0f, 1f);
-    public static Vector3 back => new Vector3(0f, 0f, -1f);
 
     public float this[int index] => index == 0 ? x : index == 1 ? y : z;
     public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
@@ -98,7 +95,6 @@ public struct Vector3
 
     public override bool Equals(object other) => other is Vector3 v && x == v.x && y == v.y && z == v.z;
     public override int GetHashCode() => HashCode.Combine(x, y, z);
-    public override string ToString() => Mathf.Format("({0:F1}, {1:F1}, {2:F1})", x, y, z);
 }
 
 [Serializable]
@@ -276,14 +272,10 @@ public struct Color
     }
 
     public static Color white => new Color(1f, 1f, 1f);
-    public static Color black => new Color(0f, 0f, 0f);
     public static Color red => new Color(1f, 0f, 0f);
     public static Color green => new Color(0f, 1f, 0f);
     public static Color blue => new Color(0f, 0f, 1f);
     public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f);
-    public static Color cyan => new Color(0f, 1f, 1f);
-    public static Color magenta => new Color(1f, 0f, 1f);
-    public static Color gray => new Color(0.5f, 0.5f, 0.5f);
     public static Color clear => new Color(0f, 0f, 0f, 0f);
 
     /// <summary>Linear interpolation of each channel with t clamped to [0, 1].</summary>
@@ -293,28 +285,15 @@ public struct Color
         return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
     }
 
-    public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
-    public static bool operator !=(Color x, Color y) => !(x == y);
-
-    public override bool Equals(object other) => other is Color c && this == c;
-    public override int GetHashCode() => HashCode.Combine(r, g, b, a);
     public override string ToString() => Mathf.Format("RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
 }
 
 [Serializable]
 public struct Rect
 {
-    public float x;
-    public float y;
-    public float width;
-    public float height;
-
+    /// <summary>Nothing is drawn, so the place is not kept.</summary>
     public Rect(float x, float y, float width, float height)
     {
-        this.x = x;
-        this.y = y;
-        this.width = width;
-        this.height = height;
     }
 }
 
@@ -337,9 +316,6 @@ public static class Random
 {
     /// <summary>An int in [min, max): the maximum is excluded, and min comes back when max &lt;= min.</summary>
     public static int Range(int min, int max) => max <= min ? min : Engine.State.Rng.Next(min, max);
-
-    /// <summary>A float in [min, max], both included.</summary>
-    public static float Range(float min, float max) => min + (float)Engine.State.Rng.NextDouble() * (max - min);
 }
 
 [Serializable]

@@ -25,20 +25,16 @@ public class Object
         set => _name = value;
     }
 
-    public static implicit operator bool(Object o) => !IsNull(o);
     public static bool operator ==(Object a, Object b) => IsNull(a) ? IsNull(b) : !IsNull(b) && ReferenceEquals(a, b);
     public static bool operator !=(Object a, Object b) => !(a == b);
 
     public override bool Equals(object other) => ReferenceEquals(this, other);
     public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
-    public override string ToString() => name + " (" + GetType().FullName + ")";
 
     /// <summary>
     /// Copies a game object (or a component's object) with its children; see <see cref="Cloner"/>.
     /// The copy is live: Awake at once if active, Start before its first Update.
     /// </summary>
-    public static T Instantiate<T>(T original) where T : Object => Cloner.Clone(original, null, default);
-
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Cloner.Clone(original, position, rotation);
 
     /// <summary>Destroys the object at the end of the frame once <paramref name="t"/> game seconds have passed.</summary>
@@ -101,7 +97,6 @@ public sealed class GameObject : Object
     public string tag { get; set; } = "Untagged";
     public int layer { get; set; }
     public Transform transform => (Transform)_components[0];
-    public bool activeSelf => _active;
     public bool activeInHierarchy => _active && (transform._parent is null || transform._parent.gameObject.activeInHierarchy);
 
     /// <summary>A first activation wakes the scripts.</summary>
@@ -190,20 +185,12 @@ public class Component : Object
     public GameObject gameObject => _gameObject;
     public Transform transform => _gameObject.transform;
 
-    public string tag
-    {
-        get => _gameObject.tag;
-        set => _gameObject.tag = value;
-    }
-
     public override string name
     {
         get => _gameObject.name;
         set => _gameObject.name = value;
     }
 
-    public bool CompareTag(string tag) => _gameObject.CompareTag(tag);
-    public Component GetComponent(Type type) => _gameObject.GetComponent(type);
     public T GetComponent<T>() => _gameObject.GetComponent<T>();
     public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
     public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>();
@@ -251,8 +238,6 @@ public class MonoBehaviour : Behaviour
         }
         return coroutine;
     }
-
-    public void Invoke(string methodName, float time) => InvokeRepeating(methodName, time, 0f);
 
     /// <summary>Calls the parameterless method of that name, of any access, after <paramref name="time"/> game seconds, then every <paramref name="repeatRate"/> (if over 0).</summary>
     public void InvokeRepeating(string methodName, float time, float repeatRate)

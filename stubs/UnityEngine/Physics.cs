@@ -11,9 +11,7 @@ namespace UnityEngine;
 public enum ForceMode
 {
     Force = 0,
-    Impulse = 1,
     VelocityChange = 2,
-    Acceleration = 5,
 }
 
 public class Rigidbody : Component
@@ -37,13 +35,10 @@ public class Rigidbody : Component
         set => transform.rotation = value;
     }
 
-    /// <summary>Changes the velocity at once: Force and Acceleration act for one fixed step.</summary>
+    /// <summary>Changes the velocity at once: a Force acts for one fixed step.</summary>
     public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
     {
-        float scale = mode == ForceMode.Force ? Loop.FixedStep / mass
-            : mode == ForceMode.Acceleration ? Loop.FixedStep
-            : mode == ForceMode.Impulse ? 1f / mass : 1f;
-        velocity += force * scale;
+        velocity += force * (mode == ForceMode.Force ? Loop.FixedStep / mass : 1f);
     }
 
     public void MoveRotation(Quaternion rot) => rotation = rot;
@@ -160,7 +155,6 @@ public class Collision
 
     public Collider collider { get; }
     public GameObject gameObject => collider.gameObject;
-    public Transform transform => collider.transform;
 }
 
 public struct RaycastHit
@@ -168,7 +162,6 @@ public struct RaycastHit
     public Collider collider { get; internal set; }
     public Vector3 point { get; internal set; }
     public float distance { get; internal set; }
-    public Transform transform => collider != null ? collider.transform : null;
 }
 
 /// <summary>Walks straight to its destination at its speed, each fixed step while enabled, facing where it goes.</summary>

@@ -27,39 +27,19 @@ public static class Input
 
     public static float GetAxis(string axisName) => Engine.State.Axes.TryGetValue(axisName, out float value) ? value : 0f;
     public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-    public static bool GetKey(KeyCode key) => GetKeyDown(key);
     public static bool GetKeyDown(KeyCode key) => Engine.State.Pressed.Contains((0, (int)key));
-    public static bool GetMouseButton(int button) => Engine.State.MouseHeld.Contains(button);
     public static bool GetMouseButtonDown(int button) => Engine.State.Pressed.Contains((1, button));
     public static bool GetMouseButtonUp(int button) => Engine.State.Pressed.Contains((2, button));
 }
 
 public enum KeyCode
 {
-    None = 0,
-    Backspace = 8,
-    Tab = 9,
     Return = 13,
-    Escape = 27,
-    Space = 32,
-    Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-    A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-    Delete = 127,
-    KeypadEnter = 271,
-    UpArrow = 273,
-    DownArrow = 274,
-    RightArrow = 275,
-    LeftArrow = 276,
-    LeftShift = 304,
-    Mouse0 = 323,
-    Mouse1 = 324,
-    Mouse2 = 325,
 }
 
 public enum LogType
 {
     Error = 0,
-    Assert = 1,
     Warning = 2,
     Log = 3,
     Exception = 4,
@@ -70,7 +50,6 @@ public static class Debug
 {
     public static void Log(object message) => Write(LogType.Log, message);
     public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-    public static void LogWarning(object message) => Write(LogType.Warning, message);
     public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
     public static void LogError(object message) => Write(LogType.Error, message);
     public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
@@ -90,7 +69,6 @@ public static class Debug
         string text = (message?.ToString() ?? "Null").Replace("\r\n", "\n").Replace("\n", " | ");
         string prefix = type == LogType.Log ? "[Log] " : type == LogType.Warning ? "[Warning] " : type == LogType.Exception ? "[Exception] " : "[Error] ";
         Console.WriteLine(prefix + text);
-        Engine.Publish(type, text);
     }
 }
 
@@ -100,7 +78,6 @@ public static class Application
     public static void LoadLevel(string name) => SceneManagement.SceneManager.LoadScene(name);
 
     public static string loadedLevelName => Engine.State.SceneName;
-    public static int loadedLevel => Engine.State.SceneIndex;
 }
 
 public class YieldInstruction

@@ -5,14 +5,12 @@ namespace UnityEngine.SceneManagement;
 
 public struct Scene
 {
-    internal Scene(string name, int buildIndex)
+    internal Scene(string name)
     {
         this.name = name;
-        this.buildIndex = buildIndex;
     }
 
     public string name { get; }
-    public int buildIndex { get; }
 }
 
 public static class SceneManager
@@ -20,5 +18,5 @@ public static class SceneManager
     /// <summary>Loads the scene by name at the end of the current frame.</summary>
     public static void LoadScene(string sceneName) => Engine.State.PendingScene = sceneName;
 
-    public static Scene GetActiveScene() => new Scene(Engine.State.SceneName, Engine.State.SceneIndex);
+    public static Scene GetActiveScene() => new Scene(Engine.State.SceneName);
 }

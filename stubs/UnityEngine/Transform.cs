@@ -5,12 +5,6 @@ using UnityStandIn;
 
 namespace UnityEngine;
 
-public enum Space
-{
-    World = 0,
-    Self = 1,
-}
-
 public class Transform : Component
 {
     internal Vector3 _localPosition;
@@ -27,8 +21,6 @@ public class Transform : Component
     }
 
     public Transform root => _parent is null ? this : _parent.root;
-    public int childCount => _children.Count;
-    public Transform GetChild(int index) => _children[index];
 
     public void SetParent(Transform parent) => SetParent(parent, true);
 
@@ -56,24 +48,6 @@ public class Transform : Component
         {
             Loop.WakeTree(gameObject);
         }
-    }
-
-    public Vector3 localPosition
-    {
-        get => _localPosition;
-        set => _localPosition = value;
-    }
-
-    public Quaternion localRotation
-    {
-        get => _localRotation;
-        set => _localRotation = value;
-    }
-
-    public Vector3 localScale
-    {
-        get => _localScale;
-        set => _localScale = value;
     }
 
     /// <summary>The world scale: the local scales multiplied per axis up the parents.</summary>
@@ -112,23 +86,11 @@ public class Transform : Component
         return new Vector3(Divide(local.x, scale.x), Divide(local.y, scale.y), Divide(local.z, scale.z));
     }
 
-    /// <summary>By default along this object's own axes.</summary>
-    public void Translate(Vector3 translation, Space relativeTo = Space.Self)
-        => position += relativeTo == Space.Self ? TransformDirection(translation) : translation;
+    /// <summary>Along this object's own axes.</summary>
+    public void Translate(Vector3 translation) => position += TransformDirection(translation);
 
-    /// <summary>By default about this object's own axes.</summary>
-    public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-    {
-        Quaternion turn = Quaternion.Euler(eulers);
-        if (relativeTo == Space.Self)
-        {
-            _localRotation = _localRotation * turn;
-        }
-        else
-        {
-            rotation = turn * rotation;
-        }
-    }
+    /// <summary>About this object's own axes.</summary>
+    public void Rotate(Vector3 eulers) => _localRotation = _localRotation * Quaternion.Euler(eulers);
 
     /// <summary>Puts a RectTransform in this transform's place.</summary>
     internal RectTransform ToRect()
