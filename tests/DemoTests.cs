@@ -88,12 +88,12 @@ namespace Tests
             using Host master = Player(server, "Boxes", "ann", 1), other = Player(server, "Boxes", "ben", 2);
             Until(other, "^Box3 ");
             other.Send("axis Horizontal -1", "wait 0.5", "axis Horizontal 0");
-            Assert.Equal(-2f, Pos(Block(Until(other, "^Box1 "), "Box1"))[0]);
+            Assert.Equal(-2f, Host.Pos(Block(Until(other, "^Box1 "), "Box1"))[0]);
 
             master.Send("axis Horizontal 1");
-            Until(master, s => Pos(Block(s, "Box1"))[0] == 10f);
+            Until(master, s => Host.Pos(Block(s, "Box1"))[0] == 10f);
             master.Send("axis Horizontal 0");
-            Until(other, s => new[] { "Box1", "Box2", "Box3" }.All(b => Pos(Block(s, b))[0] == 10f));
+            Until(other, s => new[] { "Box1", "Box2", "Box3" }.All(b => Host.Pos(Block(s, b))[0] == 10f));
         }
 
         /// <summary>D4.</summary>
@@ -105,11 +105,11 @@ namespace Tests
             Until(other, "^CharacterBox ");
             master.Send("axis Horizontal 1", "wait 1", "axis Horizontal 0");
             string[] names = { "TransformBox", "Rigidbody3DBox", "Rigidbody2DBox", "CharacterBox" };
-            string moved = Until(master, s => Pos(Block(s, "TransformBox"))[0] > 2f);
-            Until(other, s => names.All(n => Math.Abs(Pos(Block(s, n))[0] - Pos(Block(moved, n))[0]) < 0.05f));
+            string moved = Until(master, s => Host.Pos(Block(s, "TransformBox"))[0] > 2f);
+            Until(other, s => names.All(n => Math.Abs(Host.Pos(Block(s, n))[0] - Host.Pos(Block(moved, n))[0]) < 0.05f));
             // Gravity pulls the CharacterController one down once the boxes stop.
-            Until(master, s => Pos(Block(s, "CharacterBox"))[1] < 0f);
-            Until(other, s => Pos(Block(s, "CharacterBox"))[1] < 0f);
+            Until(master, s => Host.Pos(Block(s, "CharacterBox"))[1] < 0f);
+            Until(other, s => Host.Pos(Block(s, "CharacterBox"))[1] < 0f);
         }
 
         /// <summary>D5.</summary>
@@ -124,24 +124,24 @@ namespace Tests
 
             // Ann turns toward the mouse on the spot; ben sees her player turn as well.
             ann.Send("mouse 0 6 0", "release 0");
-            Func<string, float> annTurn = s => Pos(Blocks(s, "Player(Clone)")[0], "rot")[1];
+            Func<string, float> annTurn = s => Host.Pos(Blocks(s, "Player(Clone)")[0], "rot")[1];
             float turn = annTurn(Until(ann, s => annTurn(s) > 1f));
             Until(ben, s => Math.Abs(annTurn(s) - turn) < 1f);
 
             // Ben walks toward the enemy, so it chases him: only his client, told the target by
             // RPC, sees the attack, and only his screen flashes.
-            float[] enemy = Pos(Block(screen, "Enemy(Clone)"));
+            float[] enemy = Host.Pos(Block(screen, "Enemy(Clone)"));
             ben.Send("axis Horizontal " + Toward(enemy[0]), "axis Vertical " + Toward(enemy[2]), "wait 1", "axis Horizontal 0", "axis Vertical 0");
             screen = ben.Show();
-            float[] player = Pos(Blocks(screen, "Player(Clone)").Single(b => b.Contains(" owner=2 ")));
+            float[] player = Host.Pos(Blocks(screen, "Player(Clone)").Single(b => b.Contains(" owner=2 ")));
             Assert.True(Math.Abs(player[0]) + Math.Abs(player[2]) > 2f, screen);
             Until(ben, s => Flash(s) > 0.05f, 20);
             Assert.Equal(0f, Flash(ann.Show()));
-            Until(ann, s => Math.Abs(Pos(Blocks(s, "Player(Clone)").Single(b => b.Contains(" owner=2 ")))[0] - player[0]) < 0.1f);
+            Until(ann, s => Math.Abs(Host.Pos(Blocks(s, "Player(Clone)").Single(b => b.Contains(" owner=2 ")))[0] - player[0]) < 0.1f);
             // The camera follows ben's player at its offset.
             Until(ben, s =>
             {
-                float[] camera = Pos(Block(s, "Main Camera"));
+                float[] camera = Host.Pos(Block(s, "Main Camera"));
                 return Math.Abs(camera[0] - player[0]) < 0.1f && Math.Abs(camera[2] - (player[2] - 10)) < 0.1f;
             });
 
@@ -155,7 +155,7 @@ namespace Tests
             Until(ben, dead);
 
             // Its death clip ends on both: it sinks and is gone everywhere.
-            Until(ann, s => Blocks(s, "Enemy(Clone)").Any(b => b.Contains(id + "\n") && Pos(b)[1] < -0.5f));
+            Until(ann, s => Blocks(s, "Enemy(Clone)").Any(b => b.Contains(id + "\n") && Host.Pos(b)[1] < -0.5f));
             Until(ann, s => !s.Contains(id + "\n"));
             Until(ben, s => !s.Contains(id + "\n"));
         }
@@ -326,10 +326,10 @@ namespace Tests
 
             // The chat field keeps the focus, so the axes don't move the ball; a click frees them.
             ann.Send("axis Horizontal 1", "wait 0.5");
-            Assert.Equal(0f, Pos(Block(Until(ann, "^PlayerBall "), "PlayerBall"))[0]);
+            Assert.Equal(0f, Host.Pos(Block(Until(ann, "^PlayerBall "), "PlayerBall"))[0]);
             ann.Send("mouse 0 0 0", "release 0");
             screen = Until(ann, s => Text(s, "Score1") == "ann: 1");
-            Assert.Equal(Pos(Block(screen, "PlayerBall"))[0], Pos(Block(screen, "Main Camera"))[0]);
+            Assert.Equal(Host.Pos(Block(screen, "PlayerBall"))[0], Host.Pos(Block(screen, "Main Camera"))[0]);
             Assert.DoesNotContain("\nPickUp1 ", screen);
             Assert.DoesNotContain("rot=(0.00, 0.00, 0.00)", Block(screen, "PickUp2"));
             Until(dan, s => Text(s, "Score2") == "ann: 1");
@@ -457,13 +457,6 @@ namespace Tests
         private static string Toward(float coordinate)
         {
             return coordinate > 1 ? "1" : coordinate < -1 ? "-1" : "0";
-        }
-
-        private static float[] Pos(string block, string what = "pos")
-        {
-            Match match = Regex.Match(block, what + @"=\((\S+), (\S+), (\S+)\)");
-            Assert.True(match.Success, "No position in: " + block);
-            return Enumerable.Range(1, 3).Select(i => float.Parse(match.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -218,6 +219,16 @@ namespace Tests
         {
             Send("set url " + server.Url, "set appkey " + appKey, "set id " + id, "click " + demo, "click Connect");
             return this;
+        }
+
+        /// <summary>
+        /// The position (or rotation) that a line or block of the screen shows.
+        /// </summary>
+        public static float[] Pos(string block, string what = "pos")
+        {
+            Match match = Regex.Match(block, what + @"=\((\S+), (\S+), (\S+)\)");
+            Assert.True(match.Success, "No position in: " + block);
+            return Enumerable.Range(1, 3).Select(i => float.Parse(match.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
         }
     }
 }

@@ -401,9 +401,9 @@ namespace Tests
         /// </summary>
         private static float[] Vec(string screen, string name, string what = "pos")
         {
-            Match match = Regex.Match(screen, "^" + Regex.Escape(name) + " .*" + what + @"=\(([-\d.]+), ([-\d.]+), ([-\d.]+)\)", RegexOptions.Multiline);
-            Assert.True(match.Success, name + " is not on the screen:\n" + screen);
-            return Enumerable.Range(1, 3).Select(i => float.Parse(match.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
+            Match line = Regex.Match(screen, "^" + Regex.Escape(name) + " .*", RegexOptions.Multiline);
+            Assert.True(line.Success, name + " is not on the screen:\n" + screen);
+            return Host.Pos(line.Value, what);
         }
 
         private static float Turn(float from, float to)
