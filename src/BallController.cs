@@ -81,10 +81,10 @@ public class BallController : NetworkBehaviour
 		}
 
 		// Adds 5% of the current velocity on every hit, so the rally speeds up.
-		Vector3 reflectionVector = _rigidbody.velocity * 1.05f;
+		Vector3 reflectionVector = _rigidbody.velocity * 0.05f;
 		if (collision.gameObject.CompareTag("Wall"))
 		{
-			// On a wall the x part is doubled again, giving an extra horizontal push.
+			// On a wall the x part is added once more, giving an extra horizontal push.
 			reflectionVector += _rigidbody.velocity.x * Vector3.right;
 		}
 

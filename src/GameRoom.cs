@@ -190,6 +190,10 @@ public class GameRoom : NetworkBehaviour {
 		if( p != null )
 		{
 			_players.Remove (p);
+			// A whisper to the leaver goes public again.
+			if (_receiver == playerNum) {
+				_receiver = 0;
+			}
 			ChatMessage notice = new ChatMessage () { Sender = "알림", Message = string.Format ("{0}님께서 떠났습니다.", p.UserID) };
 			Messages.Enqueue (notice);
 		}

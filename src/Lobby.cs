@@ -109,7 +109,7 @@ public class Lobby : NetworkBehaviour {
 		for (int i = 0; i < PlayerText.Length; i++) {
 			if (Players.Count <= i) {
 				PlayerText [i].text = "Player ";
-				PlayerText [i].color = new Color (0, 0, 0, 100);
+				PlayerText [i].color = new Color (0, 0, 0, 100f / 255f);
 				ReadyImage [i].color = new Color (0, 0, 0, 255);
 				
 			} else {

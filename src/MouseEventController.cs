@@ -35,10 +35,10 @@ public class MouseEventController : MonoBehaviour
 					SendMessage(hitObj, evt);
 				}
 					var networkIdentity = hitObj.GetComponent<FENRIVIA.RealTime.NetworkIdentity>();
-				if (networkIdentity != null && networkIdentity.HasAuthority)
+				if (evt != MouseEvent.OnRightClick && networkIdentity != null && networkIdentity.HasAuthority)
 				{
-					// Only objects this client has authority over can be picked or released; a
-					// release over an unowned object leaves the drag running.
+					// Only objects this client has authority over can be picked or released, and
+					// not by a right click; a release over an unowned object leaves the drag running.
 					_pickingObj = (evt == MouseEvent.OnMouseRelease) ? null : hitObj;
 					if (_pickingObj != null)
 					{

@@ -179,6 +179,8 @@ public class EnemyMovement : NetworkBehaviour
 			SetTarget ();
 			if (_target != null && _enemyHealth.currentHealth > 0)
 			{
+				// A target back after none was found wakes the agent again.
+				_nav.enabled = true;
 				_nav.SetDestination (_target.transform.position);
 			}
 			// Otherwise...
