@@ -885,7 +885,7 @@ namespace FENRIVIA.RealTime
                 _url = _url.Substring(0, _url.LastIndexOf('/'));
             }
 
-            string request = string.Format("{0}/{1}/{2}/{3}?roomType={4}&version={5}", _url, _lobbyVersion, _appkey, _userID, _roomType, _gameServerVersion);
+            string request = string.Format("{0}/{1}/{2}/{3}?roomType={4}&version={5}", _url, _lobbyVersion, _appkey, Uri.EscapeDataString(_userID), Uri.EscapeDataString(_roomType), _gameServerVersion);
             WWW www = new WWW(request);
             // Wait until receive the response from server.
             yield return www;
@@ -918,11 +918,13 @@ namespace FENRIVIA.RealTime
                 catch(Exception ex)
                 {
                     Log(LogLevel.Error,"Exception [{0}] : {1}\n{2}", ex, ex.Message,www.text);
+                    SendListener(GOCallbacks.OnFailedToConnect);
                 }
             }
             else // Http error 
             {
                 Log(LogLevel.Error, "Http Error : {0}",www.error);
+                SendListener(GOCallbacks.OnFailedToConnect);
             }
         }
 
@@ -961,10 +963,14 @@ namespace FENRIVIA.RealTime
 
                 try
                 {
-                    // register callback
+                    // register callback, once: the connection is kept for the next Connect
+                    _connection.LogMessageReceived -= debugMessageReceived;
                     _connection.LogMessageReceived += debugMessageReceived;
+                    _connection.StatusChanged -= statusChanged;
                     _connection.StatusChanged += statusChanged;
+                    _connection.ResponseReceived -= operationResponseReceived;
                     _connection.ResponseReceived += operationResponseReceived;
+                    _connection.EventReceived -= operationEventReceived;
                     _connection.EventReceived += operationEventReceived;
                 }
                 catch (ExecutionEngineException ex)
