@@ -70,7 +70,7 @@ public class Lobby : NetworkBehaviour {
 		ShowGUI();
 		// Compares whole seconds of server time. DontDestroyOnLoad keeps this object alive so
 		// GameRoom can take its Players list after the scene loads.
-		if( _timeToStart > 0 && _timeToStart < (long)(uint)( RealtimeNetwork.ServerTime / 1000 ))
+		if( _timeToStart > 0 && _timeToStart < RealtimeNetwork.ServerTime / 1000)
 		{
 			DontDestroyOnLoad( this );
 			Application.LoadLevel( "game_room" );

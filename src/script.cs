@@ -215,7 +215,7 @@ public class EnemyMovement : NetworkBehaviour
 		
 		DataObject data = new DataObject();
 		// Key 1 carries the target's network id, which RPCSetTarget reads back.
-		data.SetInt32((byte)1, networkIdentity.Id);
+		data.SetInt32(1, networkIdentity.Id);
 		
 		SendOptions sendOptions = new SendOptions(){Channel = GetNetworkChannel(), IsEncrypted = false, QoS = QosType.Reliable};
 		RealtimeNetwork.RPC(NetworkIdentity, "RPCSetTarget", RpcType.Ephemeral, 
@@ -226,7 +226,7 @@ public class EnemyMovement : NetworkBehaviour
 	
 	public void RPCSetTarget(DataObject data)
 	{
-		int id = data.GetValue<int> ((byte)1);
+		int id = data.GetValue<int> (1);
 		
 		GameObject[] Players = GameObject.FindGameObjectsWithTag ("Player");
 		foreach (GameObject go in Players) {

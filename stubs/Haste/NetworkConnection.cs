@@ -171,7 +171,7 @@ namespace Haste
             };
             if (_config.MtuSize > 0)
             {
-                _manager.MtuOverride = Math.Min((int)_config.MtuSize, NetConstants.MaxPacketSize);
+                _manager.MtuOverride = Math.Min(_config.MtuSize, NetConstants.MaxPacketSize);
             }
             try
             {

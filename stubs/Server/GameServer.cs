@@ -323,7 +323,7 @@ namespace Server
             byte cacheOp = Get<byte>(data, (byte)AppParams.EventCacheOp, 0);
             byte receiver = Get<byte>(data, (byte)OpGameParams.EventReceiver, 0);
             byte[] targets = Get<byte[]>(data, (byte)OpGameParams.TargetPlayers, null);
-            int? identity = content != null && content.ContainsKey(IdentityIdKey) ? Get(content, IdentityIdKey, 0) : (int?)null;
+            int? identity = content != null && content.ContainsKey(IdentityIdKey) ? Get(content, IdentityIdKey, 0) : null;
             string methodName = content == null ? null : Get<string>(content, MethodNameKey, null);
 
             var ev = new DataObject();

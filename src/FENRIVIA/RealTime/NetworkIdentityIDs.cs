@@ -30,10 +30,10 @@ namespace FENRIVIA.RealTime
         {
             if (!_lastSubIDs.ContainsKey(creator))
             {
-                _lastSubIDs[(int)creator] = 0;
+                _lastSubIDs[creator] = 0;
             }
 
-            int nextSubID = _lastSubIDs[(int)creator];
+            int nextSubID = _lastSubIDs[creator];
             for (int i = 1; i < MAX_IDS; ++i)
             {
                 // Continues after the last issued sub ID and wraps, so freed IDs are reused only
@@ -50,7 +50,7 @@ namespace FENRIVIA.RealTime
                 // can be handed out again.
                 if (!NetworkIdentityManager.Contains(networkIdentityID))
                 {
-                    _lastSubIDs[(int)creator] = nextSubID;
+                    _lastSubIDs[creator] = nextSubID;
                     return networkIdentityID;
                 }
             }

@@ -719,7 +719,7 @@ namespace FENRIVIA.RealTime
                             }
 
                             GameObject mapObject = _spawnPrefabCache[assetID];
-                            GameObject instance = GameObject.Instantiate(mapObject, position, rotation) as GameObject;
+                            GameObject instance = GameObject.Instantiate(mapObject, position, rotation);
                             NetworkIdentity identity = instance.GetComponent<NetworkIdentity>();
                             identity.Id = identityID;
                             identity.OwnerPlayerNr = owner;
@@ -1012,7 +1012,7 @@ namespace FENRIVIA.RealTime
             }
             if ((parameters.Length == 2) && (parameters[0] is LogLevel || parameters[1] is string))
             {
-                LogLevel level = (LogLevel)((int)parameters[0]);
+                LogLevel level = (LogLevel)parameters[0];
                 string message = (string)parameters[1];
                 NetworkLogCallback(level, message);
             }

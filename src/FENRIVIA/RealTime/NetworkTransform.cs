@@ -796,10 +796,10 @@ namespace FENRIVIA.RealTime
             switch (RotationSyncCompression)
             {
                 case CompressionSyncMode.None:
-                    return (float)data.GetValue<float>(AngleKey);
+                    return data.GetValue<float>(AngleKey);
                 case CompressionSyncMode.Low:
                 case CompressionSyncMode.High:
-                    return (float)data.GetValue<short>(AngleKey);
+                    return data.GetValue<short>(AngleKey);
             }
             // An unknown mode gives zero degrees.
             return 0f;
