@@ -174,8 +174,6 @@ public class EnemyMovement : NetworkBehaviour
 	{
 		// If the enemy and the player have health left...
 		if (RealtimeNetwork.IsMaster) {
-			float tick = Time.time;
-			
 			SetTarget ();
 			if (_target != null && _enemyHealth.currentHealth > 0)
 			{

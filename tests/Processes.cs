@@ -134,7 +134,6 @@ namespace Tests
         {
             Send("show");
             WaitFor("^=== show: ");
-            var screen = new List<string>();
             lock (_lines)
             {
                 int start = _read - 1;

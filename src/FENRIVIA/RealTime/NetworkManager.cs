@@ -373,7 +373,6 @@ namespace FENRIVIA.RealTime
             _gameState = GameStates.ConnectEstablished;
 
             _roomInfo = new RoomInfo();
-            DataObject data = new DataObject();
 
             DataObject authParameter = new DataObject();
             authParameter.SetString((byte)AppParams.AppKey, _appkey);
@@ -674,8 +673,6 @@ namespace FENRIVIA.RealTime
                     else
                         GameObject.DestroyImmediate(ID.gameObject);
             }
-
-            GameObject[] test = GameObject.FindGameObjectsWithTag("Player");
 
             sendLeaveMessage(PlayerNr, newMasterNum);
         }
@@ -1125,8 +1122,6 @@ namespace FENRIVIA.RealTime
                 return false;
             }
 
-            byte owner = identity.BelongToMaster ? Player.MasterNr : LocalPlayer.PlayerNr;
-
             DataObject evData = new DataObject();
             evData.SetInt32((byte)AppParams.GameEventCode, (int)EventCode.Rpc);
             if(playerNrs != null)
@@ -1164,8 +1159,6 @@ namespace FENRIVIA.RealTime
             {
                 return false;
             }
-
-            byte owner = identity.BelongToMaster ? Player.MasterNr : LocalPlayer.PlayerNr;
 
             DataObject evData = new DataObject();
             evData.SetInt32((byte)AppParams.GameEventCode, (int)EventCode.RemoveRpc);

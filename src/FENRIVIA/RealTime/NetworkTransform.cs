@@ -272,7 +272,6 @@ namespace FENRIVIA.RealTime
 
             if (m_InterpolateMovement != 0f)
             {
-                Vector2 oldVelocity = m_RigidBody2D.velocity;
                 Vector2 velocity = new Vector2((m_TargetSyncPosition.x - m_RigidBody2D.position.x),
                                               (m_TargetSyncPosition.y - m_RigidBody2D.position.y)
                                               );
@@ -283,11 +282,6 @@ namespace FENRIVIA.RealTime
 
             if (m_InterpolateRotation != 0f)
             {
-                float rot2D = m_RigidBody2D.rotation % 360f;
-                if (rot2D < 0f)
-                {
-                    rot2D = rot2D + 360.0f;
-                }
                 Quaternion rotation = Quaternion.Slerp(transform.rotation, Quaternion.Euler(0, 0, m_TargetSyncRotation2D), (Time.fixedDeltaTime * m_InterpolateRotation) / GetNetworkSendInterval());
                 m_RigidBody2D.MoveRotation(rotation.eulerAngles.z);
             }
@@ -638,7 +632,7 @@ namespace FENRIVIA.RealTime
             {
                 case AxisSyncMode.AxisX:
                     var angleX = ReadSpin(data);
-                    spin.Set(ReadSpin(data), 0f, 0f);
+                    spin.Set(angleX, 0f, 0f);
                     break;
                 case AxisSyncMode.AxisY:
                     var angleY = ReadSpin(data);
@@ -718,14 +712,12 @@ namespace FENRIVIA.RealTime
 
         float UnserializeSpin2D(DataObject data)
         {
-            var angle = ReadSpin(data);
-            return angle;
+            return ReadSpin(data);
         }
 
         float UnserializeRotation2D(DataObject data)
         {
-            var angle = ReadAngle(data);
-            return angle;
+            return ReadAngle(data);
         }
 
         void UnserializeModeTransform(DataObject data, bool initialState)
