@@ -811,7 +811,7 @@ namespace FENRIVIA.RealTime
                             {
                                 var identity = NetworkIdentityManager.Networkidentities[identityID];
 
-                                if(identity.OwnerPlayerNr == LocalPlayer.PlayerNr || (identity.OwnerPlayerNr == 0 && IsMaster))
+                                if(identity.OwnerPlayerNr == LocalPlayer.PlayerNr || (identity.OwnerPlayerNr == Player.MasterNr && IsMaster))
                                 {
                                     TransferOwnership(identity, playerNr);
                                 }else
