@@ -133,21 +133,21 @@ public class GameRoom : NetworkBehaviour {
 	private void Send(string message)
 	{
 			SendOptions sendOptions = new SendOptions(){Channel = 1, IsEncrypted = true, QoS = QosType.Reliable};
-			DataObject readyData = new DataObject ();
-			readyData.SetString ((byte)Parameter.UserID, _userID);
-			readyData.SetString ((byte)Parameter.ChatMessage, message);
+			DataObject messageData = new DataObject ();
+			messageData.SetString ((byte)Parameter.UserID, _userID);
+			messageData.SetString ((byte)Parameter.ChatMessage, message);
 			if (_receiver == 0) {
-				readyData.SetByte ((byte)Parameter.Whois, (byte)Whois.Public);
+				messageData.SetByte ((byte)Parameter.Whois, (byte)Whois.Public);
 				RealtimeNetwork.RPC (NetworkIdentity, "OnMessage", RpcType.Ephemeral, 
-			                     ReceiverGroup.Others, readyData, sendOptions);
+			                     ReceiverGroup.Others, messageData, sendOptions);
 			} else {
-				readyData.SetByte ((byte)Parameter.Whois, (byte)Whois.Private);
+				messageData.SetByte ((byte)Parameter.Whois, (byte)Whois.Private);
 				RealtimeNetwork.RPC (NetworkIdentity, "OnMessage", RpcType.Ephemeral, 
-			                     _receiver, readyData, sendOptions);
+			                     _receiver, messageData, sendOptions);
 			}
 			// Others and a single receiver never include the sender, so the sender's own copy is
 			// added directly.
-			OnMessage (readyData);
+			OnMessage (messageData);
 	}
 	/// <summary>
 	/// Expects "/w name"; the target is the second space-separated word.

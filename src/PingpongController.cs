@@ -167,16 +167,16 @@ public class PingpongController : NetworkBehaviour
 			return;
 		}
 
-		Vector3 vector = num == PlayerNum.First ? firstPlayerSpawnPoint.position :
+		Vector3 spawnPosition = num == PlayerNum.First ? firstPlayerSpawnPoint.position :
 			num == PlayerNum.Second ? secondPlayerSpawnPoint.position : Vector3.zero;
 
 		// Set before Instantiate so the new player's Update already compares against the right
 		// number.
 		LocalPlayerNum = num;
-		GameObject gameObject = RealtimeNetwork.Instantiate(playerPrefab, vector, Quaternion.identity);
+		GameObject playerObject = RealtimeNetwork.Instantiate(playerPrefab, spawnPosition, Quaternion.identity);
 		// SetPlayNum RPC로 로컬 플레이어 number 설정
-		NetworkIdentity myNetworkIdentity = gameObject.GetComponent<NetworkIdentity>();
-		LocalPlayer = gameObject.GetComponent<PingpongPlayer>();
+		NetworkIdentity myNetworkIdentity = playerObject.GetComponent<NetworkIdentity>();
+		LocalPlayer = playerObject.GetComponent<PingpongPlayer>();
 		Haste.Data.DataObject param = new Haste.Data.DataObject();
 		param.SetInt32(0, (int)num);
 		RealtimeNetwork.RPC(myNetworkIdentity,

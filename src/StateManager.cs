@@ -8,10 +8,10 @@ public class StateManager : NetworkBehaviour
 {
 	public event OnStateChanged StateChangedEvent;
 		
-	private static StateManager _manager;
+	private static StateManager _instance;
 	public static StateManager Instance { 
 		get {
-			return _manager;
+			return _instance;
 		}
 	}
 	
@@ -52,6 +52,6 @@ public class StateManager : NetworkBehaviour
 	void Awake()
 	{
 		// Instance is set here, so it is null until a StateManager has woken.
-		_manager = this;	
+		_instance = this;	
 	}
 }

@@ -12,10 +12,10 @@ public class ToMenu : MonoBehaviour
 	/// </summary>
 	public void OnToMenuButton()
 	{
-		NetworkManager _networkManager = FindObjectOfType<NetworkManager>();
+		NetworkManager networkManager = FindObjectOfType<NetworkManager>();
 
 		// Nothing happens when the scene has no NetworkManager.
-		if (_networkManager == null)
+		if (networkManager == null)
 		{
 			return;
 		}
@@ -25,12 +25,12 @@ public class ToMenu : MonoBehaviour
 		{
 			// Disconnect alone is expected to lead back to OfflineScene; LoadLevel is called only
 			// when no connection is active.
-			_networkManager.Disconnect();
+			networkManager.Disconnect();
 		}
 		// 연결되어있지 않으면 OfflineScene으로 이동.
 		else
 		{
-			Application.LoadLevel(_networkManager.OfflineScene);
+			Application.LoadLevel(networkManager.OfflineScene);
 		}
 	}
 }

@@ -196,13 +196,13 @@ public class EnemyMovement : NetworkBehaviour
 	/// </summary>
 	public GameObject SetTarget ()
 	{
-		float maxDistance = float.MaxValue;
+		float nearestDistance = float.MaxValue;
 		GameObject[] Players = GameObject.FindGameObjectsWithTag ("Player");
 		GameObject oldTarget = _target;
 		foreach (GameObject go in Players) {
 			float dist = Vector3.Distance (go.transform.position, transform.position);
-			if (maxDistance > dist) {
-				maxDistance = dist;
+			if (nearestDistance > dist) {
+				nearestDistance = dist;
 				_target= go;
 			}
 		}
@@ -443,11 +443,11 @@ public class PlayerMovement : NetworkBehaviour
 
 						// Create a Quaternion (rotation) based on looking down the vector from the player to the mouse.
 						// 플레이어에서 마우스 포인터로 이어지는 벡터를 바탕으로 Quaternion (회전) 값을 만든다.
-						Quaternion newRotatation = Quaternion.LookRotation (playerToMouse);
+						Quaternion newRotation = Quaternion.LookRotation (playerToMouse);
 
 						// Set the player's rotation to this new rotation.
 						// 플레이어의 회전 값을 새 회전 값으로 설정한다.
-						transform.rotation = newRotatation;
+						transform.rotation = newRotation;
 				}
 	}
 	

@@ -8,12 +8,12 @@ namespace FENRIVIA.RealTime
         /// <summary>
         /// Order x, y, z; ToVector3 reads the same order back.
         /// </summary>
-        public static float[] ToArray(this Vector3 postion)
+        public static float[] ToArray(this Vector3 position)
         {
             float[] array = new float[3];
-            array[0] = postion.x;
-            array[1] = postion.y;
-            array[2] = postion.z;
+            array[0] = position.x;
+            array[1] = position.y;
+            array[2] = position.z;
             return array;
         }
 
