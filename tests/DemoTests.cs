@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The demo jobs D1 to D11 and the demo rules they rest on, played through the server stand-in
+    /// The demo jobs and the demo rules they rest on, played through the server stand-in
     /// and one host process per player, read from what `show` prints.
     /// </summary>
     public class DemoTests
@@ -21,7 +21,7 @@ namespace Tests
         private const string ReadyOn = "RGBA(255.000, 255.000, 255.000, 255.000)";
         private const string ReadyOff = "RGBA(0.000, 0.000, 0.000, 255.000)";
 
-        /// <summary>D1, with MenuControl's field checks and their order.</summary>
+        /// <summary>The menu, with MenuControl's field checks and their order.</summary>
         [Fact]
         public void MenuChecksUrlAppKeyIdAndDemoInOrderThenJoinsThePickedDemo()
         {
@@ -54,7 +54,6 @@ namespace Tests
             Until(host, "^=== show: scene pingpong$");
         }
 
-        /// <summary>D2.</summary>
         [Fact]
         public void SettingsDialogShowsTheManagersValuesAndAppliesOnlyNumbers()
         {
@@ -80,7 +79,6 @@ namespace Tests
             Until(host, s => !s.Contains("\nSettingDialog "));
         }
 
-        /// <summary>D3.</summary>
         [Fact]
         public void MasterMovesEveryBoxUpToTheBoundAndTheOtherSeesThem()
         {
@@ -96,7 +94,6 @@ namespace Tests
             Until(other, s => new[] { "Box1", "Box2", "Box3" }.All(b => Host.Pos(Block(s, b))[0] == 10f));
         }
 
-        /// <summary>D4.</summary>
         [Fact]
         public void MovementObjectsOfEveryModeFollowTheMaster()
         {
@@ -112,7 +109,6 @@ namespace Tests
             Until(other, s => Host.Pos(Block(s, "CharacterBox"))[1] < 0f);
         }
 
-        /// <summary>D5.</summary>
         [Fact]
         public void RpgPlayersMoveAndTheEnemyChasesAttacksDiesAndSinksEverywhere()
         {
@@ -160,7 +156,6 @@ namespace Tests
             Until(ben, s => !s.Contains(id + "\n"));
         }
 
-        /// <summary>D6.</summary>
         [Fact]
         public void OwnershipCubesTakeTheOwnersColourMoveToTheRequesterAndDrag()
         {
@@ -192,7 +187,7 @@ namespace Tests
             Assert.Matches(dragged, ben.Show());
         }
 
-        /// <summary>D7, with ScoreController's win at 5 and the regame that needs both players.</summary>
+        /// <summary>Ping-pong, with ScoreController's win at 5 and the regame that needs both players.</summary>
         [Fact]
         public void PingpongPlaysToFiveWithTheLoserServingRegamesWithBothAndEndsWhenOneLeaves()
         {
@@ -251,7 +246,7 @@ namespace Tests
             Assert.True(Text(end, "FirstScore") == "5" && Text(end, "SecondScore") == "4", "Score after the end:\n" + end);
         }
 
-        /// <summary>D8, with Lobby's Start only with four ready.</summary>
+        /// <summary>The chat lobby, with Lobby's Start only with four ready.</summary>
         [Fact]
         public void LobbyListsPlayersAndReadinessAndStartsTheRoomOnlyWithFourReady()
         {
@@ -291,7 +286,7 @@ namespace Tests
             Assert.True(clock.Elapsed.TotalSeconds > 2.5, "game_room came after " + clock.Elapsed);
         }
 
-        /// <summary>D9, with GameRoom's /w, /s and /who.</summary>
+        /// <summary>The game room, with GameRoom's /w, /s and /who.</summary>
         [Fact]
         public void GameRoomChatsWhispersListsScoresPickupsAndAnnouncesLeavers()
         {
@@ -339,7 +334,6 @@ namespace Tests
             Assert.Equal("", Text(screen, "Score4"));
         }
 
-        /// <summary>D10.</summary>
         [Fact]
         public void MenuButtonDisconnectsBackToTheMenuOrLoadsTheOfflineScene()
         {
@@ -365,7 +359,6 @@ namespace Tests
             Until(host, "^=== show: scene menu$");
         }
 
-        /// <summary>D11.</summary>
         [Fact]
         public void TcProductConnectLoadsItsEmptySceneWithoutConnecting()
         {

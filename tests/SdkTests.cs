@@ -18,14 +18,14 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The SDK's jobs (S1-S14) and the rules they rest on, through hosts and the server stand-in.
+    /// The SDK's jobs and the rules they rest on, through hosts and the server stand-in.
     /// </summary>
     public class SdkTests
     {
         private const string Field = "field NetworkManager NetworkManager ";
 
         [Fact]
-        public void S1_ConnectCreatesOrJoinsARoomAndLoadsTheOnlineScene()
+        public void ConnectCreatesOrJoinsARoomAndLoadsTheOnlineScene()
         {
             using var server = new Server();
             using var creator = Enter(new Host(), server, "Boxes", "alice", Field + "_roomOperation Create");
@@ -40,7 +40,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S1_ErrorsOfTheLobbyAndTheServerAreLogged()
+        public void ErrorsOfTheLobbyAndTheServerAreLogged()
         {
             using var server = new Server();
             using var host = new Host().Join(server, "Boxes", "eve", "wrong-key");
@@ -67,7 +67,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S2_DisconnectLeavesForTheOfflineSceneAndCanConnectAgain()
+        public void DisconnectLeavesForTheOfflineSceneAndCanConnectAgain()
         {
             using var server = new Server();
             using var host = new Host().Join(server, "RPGMovement", "alice");
@@ -85,7 +85,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S3_InstantiateMakesExactlyOneCopyOnEveryClient()
+        public void InstantiateMakesExactlyOneCopyOnEveryClient()
         {
             using var server = new Server();
             using var a = new Host().Join(server, "Ownership", "alice");
@@ -105,7 +105,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S4_DestroyRemovesTheObjectEverywhereAfterTheDelay()
+        public void DestroyRemovesTheObjectEverywhereAfterTheDelay()
         {
             const string enemy = @"^Enemy\(Clone\) .* owner=0 id=2$";
             using var server = new Server();
@@ -139,7 +139,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S5_RpcsReachAllAndOnlyPersistentOnesReachLaterJoiners()
+        public void RpcsReachAllAndOnlyPersistentOnesReachLaterJoiners()
         {
             using var server = new Server();
             using var first = new Bare(server, "Pingpong", 3);
@@ -156,7 +156,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S6_OwnershipMovesOnRequestAndBackToTheMasterOnLeave()
+        public void OwnershipMovesOnRequestAndBackToTheMasterOnLeave()
         {
             const string mine = @"^TransformBox .* owner=3 id=1$";
             const string master = @"^TransformBox .* owner=0 id=1$";
@@ -182,7 +182,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S7_EveryTransformModeFollowsTheMasterWithItsSpin()
+        public void EveryTransformModeFollowsTheMasterWithItsSpin()
         {
             string[] boxes = { "TransformBox", "Rigidbody3DBox", "Rigidbody2DBox", "CharacterBox" };
             using var server = new Server();
@@ -198,7 +198,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S8_JoinSendsStateAndLeaveTakesObjectsAndMastership()
+        public void JoinSendsStateAndLeaveTakesObjectsAndMastership()
         {
             const string cube = @"^Cube\(Clone\) pos=\(-4\.00, 0\.50, 2\.00\) .* owner=1 id=1000001$";
             using var server = new Server();
@@ -221,7 +221,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S9_ServerTimeIsTheServersClock()
+        public void ServerTimeIsTheServersClock()
         {
             const string time = @"^  text: ServerTime : (\d+)$";
             using var server = new Server();
@@ -242,7 +242,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S10_HudShowsBothPanelsAndConnectsAndDisconnects()
+        public void HudShowsBothPanelsAndConnectsAndDisconnects()
         {
             using var server = new Server();
             using var host = new Host();
@@ -266,7 +266,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S11_AShutdownWarningAtZeroMinutesDisconnects()
+        public void AShutdownWarningAtZeroMinutesDisconnects()
         {
             using var server = new Server();
             using var host = new Host().Join(server, "Boxes", "alice");
@@ -282,7 +282,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S12_TransportLogLinesFromTheLogLevelUpReachTheCallback()
+        public void TransportLogLinesFromTheLogLevelUpReachTheCallback()
         {
             using var server = new Server();
             using var host = new Host().Join(server, "Boxes", "alice");
@@ -296,7 +296,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S13_SettingsReachTheConnection()
+        public void SettingsReachTheConnection()
         {
             using var server = new Server();
             using var host = new Host();
@@ -311,7 +311,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S14_SceneObjectsGetTheSameIdsAndOnStart()
+        public void SceneObjectsGetTheSameIdsAndOnStart()
         {
             const string manager = @"^EnemyManager pos=.* owner=0 id=1$";
             using var server = new Server();
@@ -324,7 +324,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Rules_OwnershipRequestsToANonOwnerAreRefused()
+        public void OwnershipRequestsToANonOwnerAreRefused()
         {
             using var server = new Server();
             using var master = new Bare(server, "Movement", 2);
@@ -345,7 +345,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Rules_EventsBeforeTheOnlineSceneRunAfterItLoads()
+        public void EventsBeforeTheOnlineSceneRunAfterItLoads()
         {
             using var server = new Server();
             using var a = new Host().Join(server, "Pingpong", "alice");
